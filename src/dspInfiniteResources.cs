@@ -40,7 +40,7 @@ namespace InfiniteResources
             // Returns the first index at or after searchoffset where the needle strings match
             // consecutive instructions, or -1. Matching uses CodeInstruction.ToString(), so each
             // string must equal Harmony's text exactly, including "NULL" for no operand.
-            for (int i = searchoffset; i < haystack.Count - needle.Length; i++)
+            for (int i = searchoffset; i <= haystack.Count - needle.Length; i++)
             {
                 var found = true;
                 for (int j = 0; j < needle.Length; j++)
