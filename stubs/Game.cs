@@ -1,6 +1,6 @@
 // Stand-in for the game's miner, which the plugin patches, and the planet data that it mines: a
 // plain miner's update of our own, not the game's code.
-public enum EVeinType { None, Iron, Copper, Oil }
+public enum EVeinType { None, Iron, Oil }
 
 public enum EMinerType { Vein, Oil }
 
@@ -18,7 +18,7 @@ public struct VeinData
 public class PlanetData
 {
     // The planet's total of each vein type.
-    public long[] veinAmounts = new long[4];
+    public long[] veinAmounts = new long[3];
     public VeinGroup[] veinGroups;
 
     public struct VeinGroup
