@@ -90,7 +90,7 @@ namespace BepInEx.Configuration
             Value = value;
         }
 
-        public T Value { get; set; }
+        public T Value { get; }
     }
 }
 
@@ -98,17 +98,17 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info", data);
 
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => Console.WriteLine("[{0,-7}:{1}] {2}", level, SourceName, data);
+        private void Log(string level, object data) => Console.WriteLine("[{0,-7}:{1}] {2}", level, sourceName, data);
     }
 }
