@@ -184,7 +184,7 @@ namespace InfiniteResources
             //Vein Transpiler
             /// <summary>Infinite Ore Veins</summary>
             [HarmonyTranspiler, HarmonyPatch(typeof(MinerComponent), nameof(MinerComponent.InternalUpdate))]
-            public static IEnumerable<CodeInstruction> Transplier(IEnumerable<CodeInstruction> instructions)
+            public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
                 if (debugmode)
                 {

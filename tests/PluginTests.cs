@@ -113,7 +113,7 @@ public class PluginTests : IDisposable
         var original = PatchProcessor.GetOriginalInstructions(AccessTools.Method(typeof(MinerComponent), nameof(MinerComponent.InternalUpdate)));
         // Cut before the oil group's site, so that only the oil's first two sites are found.
         int cut = original.FindLastIndex(ins => ins.ToString() == "ldflda System.Int64 VeinGroup::amount");
-        var transpiler = typeof(dspInfiniteResources).GetNestedType("SetInfiniteResources", BindingFlags.NonPublic).GetMethod("Transplier");
+        var transpiler = typeof(dspInfiniteResources).GetNestedType("SetInfiniteResources", BindingFlags.NonPublic).GetMethod("Transpiler");
         var log = new StringWriter();
         var stdout = Console.Out;
         Console.SetOut(log);
